@@ -1,0 +1,8 @@
+namespace EasiNote.Server.Protocol
+{
+    public enum SendResult
+    {
+        Success,
+        Failed
+    }
+}
