@@ -60,7 +60,9 @@ namespace EasiNote.Server
             _names.Add(currentName);
 
             var runningProcess = new List<Process>();
-            foreach (var name in _names)
+            // Each name is searched once, so a copy is not found twice when the current name is the
+            // listed one (process names are not case-sensitive on Windows).
+            foreach (var name in _names.Distinct(System.StringComparer.OrdinalIgnoreCase))
             {
                 // The current process is excluded by id, since its own name is in the search list.
                 runningProcess.AddRange(Process.GetProcessesByName(name).Where(p => p.Id != currentProcess.Id));
