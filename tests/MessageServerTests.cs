@@ -18,7 +18,7 @@ namespace EasiNoteServer.Tests
     {
         private const int Timeout = 5000;
 
-        private static MessageServer StartServer(int heartbeatInterval)
+        private static MessageServer CreateServer(int heartbeatInterval)
         {
             var server = new MessageServer();
             server.ActionChannel.IsHeartbeat = true;
@@ -36,7 +36,7 @@ namespace EasiNoteServer.Tests
         [Fact]
         public void ServerInfoRequestIsAnsweredToItsSession()
         {
-            var server = StartServer(50);
+            var server = CreateServer(50);
             var sent = new TaskCompletionSource<MessageEventArgs>();
             server.MessageReceived += (sender, args) =>
             {
@@ -70,7 +70,7 @@ namespace EasiNoteServer.Tests
         [Fact]
         public void HeartbeatReportsAGoneClientOnceItIsRemoved()
         {
-            var server = StartServer(100);
+            var server = CreateServer(100);
             var received = new TaskCompletionSource<MessageClient>();
             var gone = new TaskCompletionSource<MessageClient>();
             var reports = 0;
@@ -106,7 +106,7 @@ namespace EasiNoteServer.Tests
         [Fact]
         public void ExitRequestClosesTheServerAndEndsTheClientsPipe()
         {
-            var server = StartServer(5000);
+            var server = CreateServer(5000);
             var closed = new TaskCompletionSource<MessageClient>();
             server.MessageReceived += (sender, args) =>
             {
