@@ -31,7 +31,8 @@ namespace EasiNote.Server
                 var sb = new StringBuilder();
                 // Appends milliseconds after the default timestamp, for example "... 10:15:02.045
                 // [Server]  text".
-                sb.AppendLine($"{DateTime.Now}.{DateTime.Now:fff}  [Server]  {message}");
+                var now = DateTime.Now;
+                sb.AppendLine($"{now}.{now:fff}  [Server]  {message}");
                 File.AppendAllText(LogFilePathPath, sb.ToString());
             }
             catch (Exception)
@@ -45,7 +46,8 @@ namespace EasiNote.Server
             try
             {
                 var sb = new StringBuilder();
-                sb.AppendLine($"{DateTime.Now}.{DateTime.Now:fff}  [Server]  {ex.Message}");
+                var now = DateTime.Now;
+                sb.AppendLine($"{now}.{now:fff}  [Server]  {ex.Message}");
                 sb.AppendLine(ex.StackTrace);
                 File.AppendAllText(LogFilePathPath, sb.ToString());
             }
