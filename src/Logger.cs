@@ -33,7 +33,7 @@ namespace EasiNote.Server
                 // [Server]  text".
                 var now = DateTime.Now;
                 sb.AppendLine($"{now}.{now:fff}  [Server]  {message}");
-                File.AppendAllText(LogFilePathPath, sb.ToString());
+                File.AppendAllText(LogFilePath, sb.ToString());
             }
             catch (Exception)
             {
@@ -49,7 +49,7 @@ namespace EasiNote.Server
                 var now = DateTime.Now;
                 sb.AppendLine($"{now}.{now:fff}  [Server]  {ex.Message}");
                 sb.AppendLine(ex.StackTrace);
-                File.AppendAllText(LogFilePathPath, sb.ToString());
+                File.AppendAllText(LogFilePath, sb.ToString());
             }
             catch (Exception)
             {
@@ -65,12 +65,12 @@ namespace EasiNote.Server
         {
             try
             {
-                if (!File.Exists(LogFilePathPath))
+                if (!File.Exists(LogFilePath))
                 {
                     return;
                 }
 
-                var fileInfo = new FileInfo(LogFilePathPath);
+                var fileInfo = new FileInfo(LogFilePath);
                 if (fileInfo.Length == 0)
                 {
                     return;
@@ -78,7 +78,7 @@ namespace EasiNote.Server
 
                 var sb = new StringBuilder();
                 sb.AppendLine();
-                File.AppendAllText(LogFilePathPath, sb.ToString());
+                File.AppendAllText(LogFilePath, sb.ToString());
             }
             catch (Exception)
             {
@@ -134,15 +134,15 @@ namespace EasiNote.Server
         {
             try
             {
-                if (File.Exists(LogFilePathPath))
+                if (File.Exists(LogFilePath))
                 {
-                    var info = new FileInfo(LogFilePathPath);
+                    var info = new FileInfo(LogFilePath);
                     if (info.Length <= 150 * 1024)
                     {
                         return;
                     }
-                    File.Delete(LogFilePathPath);
-                    File.Create(LogFilePathPath).Dispose();
+                    File.Delete(LogFilePath);
+                    File.Create(LogFilePath).Dispose();
                 }
             }
             catch (Exception)
@@ -156,7 +156,7 @@ namespace EasiNote.Server
         /// On failure it returns null, which makes the later file calls throw inside their own try
         /// blocks.
         /// </summary>
-        private static string LogFilePathPath
+        private static string LogFilePath
         {
             get
             {
