@@ -84,8 +84,8 @@ namespace EasiNote.Server
             // unconditionally, so at most one other copy survives this step.
             var firstProcess = runningProcess.First();
 
-            var orderedProcess = runningProcess.Where(x => x != firstProcess);
-            foreach (var process in orderedProcess)
+            var otherProcesses = runningProcess.Where(x => x != firstProcess);
+            foreach (var process in otherProcesses)
             {
                 Logger.LogMessage($"To kill running server: pid = {process.Id}");
                 TryToKillProcess(process);
