@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -256,7 +255,7 @@ namespace EasiNote.Server
                         // The reply reports AssemblyFileVersion, while the startup comparison uses
                         // the file's ProductVersion.
                         var attribute = (AssemblyFileVersionAttribute)System.Attribute.GetCustomAttribute(assembly, typeof(AssemblyFileVersionAttribute));
-                        ((MessageClient)args.Session).TrySend(new ResponseServerInfoMessage
+                        args.Session.TrySend(new ResponseServerInfoMessage
                         {
                             Name = ((AssemblyTitleAttribute)info).Title,
                             Version = System.Version.Parse(attribute.Version)

@@ -44,7 +44,7 @@ namespace EasiNote.Server
                 }
                 try
                 {
-                    Microsoft.Win32.RegistryKey key = Registry.CurrentUser.OpenSubKey(SoftwarePath, true);
+                    RegistryKey key = Registry.CurrentUser.OpenSubKey(SoftwarePath, true);
                     _machineID = (string)key?.GetValue(MachineKeyName, null);
                     if (_machineID == null)
                     {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using Sytazo.Pipe.Protocol;
 using EasiNote.Server.Protocol;
@@ -102,7 +101,7 @@ namespace EasiNote.Server
 
                 // The message's binary form is logged as UTF-8 text; Trim below strips the line
                 // break AppendLine added.
-                sb.AppendLine($"{Encoding.UTF8.GetString(message.ToBinary())}");
+                sb.AppendLine(Encoding.UTF8.GetString(message.ToBinary()));
                 var resultLog = string.Empty;
                 if (!string.IsNullOrWhiteSpace(result))
                 {

@@ -42,7 +42,7 @@ namespace EasiNoteServer.Tests
             {
                 if (args.Message is RequestServerInfoMessage)
                 {
-                    ((MessageClient)args.Session).TrySend(new ResponseServerInfoMessage { Name = "EasiNoteServer", Version = new Version(1, 2, 3, 4) });
+                    args.Session.TrySend(new ResponseServerInfoMessage { Name = "EasiNoteServer", Version = new Version(1, 2, 3, 4) });
                 }
             };
             server.MessageSent += (sender, args) => sent.TrySetResult(args);
